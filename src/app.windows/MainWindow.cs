@@ -61,7 +61,7 @@ internal sealed class MainWindow : Form
 
     internal MainWindow(string[] args)
     {
-        appUpdates = new NativeAppUpdates(this, "mustamsakati", "مستمسكاتي", Application.ProductVersion.Split('+')[0], "/DaldaNo/downloads/mustamsakati/Mustamsakati-{version}-win-x64-setup.exe", Path.Combine(AppContext.BaseDirectory, "update-publisher.spki"), () => true, SaveRecovery, () => { mayClose = true; Close(); });
+        appUpdates = new NativeAppUpdates(this, "mustamsakati", "مستمسكاتي", Application.ProductVersion.Split('+')[0], "/BuildYourBusiness/downloads/mustamsakati/Mustamsakati-{version}-win-x64-setup.exe", Path.Combine(AppContext.BaseDirectory, "update-publisher.spki"), () => true, SaveRecovery, () => { mayClose = true; Close(); });
         arguments = args;
         Text = "مستمسكاتي";
         Size = new Size(1280, 860);
@@ -127,7 +127,7 @@ internal sealed class MainWindow : Form
             core.Settings.AreDevToolsEnabled = false;
             core.Settings.IsStatusBarEnabled = false;
             core.Settings.AreDefaultContextMenusEnabled = false;
-            WebViewEditing.Configure(view, IsLocal, allowClipboardRead: true);
+            WebViewEditing.Configure(view, IsLocal, editOnlyContextMenu: true);
             core.NavigationStarting += BeforeNavigation;
             core.ContentLoading += (_, _) =>
             {
@@ -553,14 +553,14 @@ internal sealed class MainWindow : Form
         await EnsureOutputWorkspace(scope, epoch, generation);
         var request = JsonSerializer.SerializeToElement(new
         {
-            path = "exports/native-delivery",
+            route = "exports/native-delivery",
             method = "POST",
             token,
             body = new { receipt, app = "mustamsakati", operation, account_id = account }
         });
         var result = JsonSerializer.SerializeToElement(await api.Send(request));
-        var body = result.GetProperty("body");
-        if (result.GetProperty("status").GetInt32() != 200 || !body.TryGetProperty("allowed", out var allowed) || allowed.ValueKind != JsonValueKind.True ||
+        var body = result.GetProperty("envelope");
+        if (result.GetProperty("http_status").GetInt32() != 200 || !body.TryGetProperty("allowed", out var allowed) || allowed.ValueKind != JsonValueKind.True ||
             body.GetProperty("account_id").GetInt64() != account || body.GetProperty("app").GetString() != "mustamsakati" || body.GetProperty("operation").GetString() != operation)
             throw new InvalidOperationException("output_authorization_denied");
         await EnsureOutputWorkspace(scope, epoch, generation);
@@ -709,12 +709,12 @@ internal sealed class MainWindow : Form
     private async Task<object> CheckUpdate()
     {
         checkedUpdate = null;
-        using var payload = JsonDocument.Parse(JsonSerializer.Serialize(new { path = "apps/mustamsakati/version?current=" + UpdateTrust.Current + "&platform=windows", method = "GET" }));
+        using var payload = JsonDocument.Parse(JsonSerializer.Serialize(new { route = "apps/mustamsakati/version?current=" + UpdateTrust.Current + "&platform=windows", method = "GET" }));
         var result = await api.Send(payload.RootElement);
         using var data = JsonDocument.Parse(JsonSerializer.Serialize(result));
         var root = data.RootElement;
-        if (root.GetProperty("status").GetInt32() != 200) throw new InvalidOperationException("update_service_unavailable");
-        var body = root.GetProperty("body");
+        if (root.GetProperty("http_status").GetInt32() != 200) throw new InvalidOperationException("update_service_unavailable");
+        var body = root.GetProperty("envelope");
         var latest = body.TryGetProperty("latest", out var version) ? version.GetString() : null;
         if (!body.TryGetProperty("update_manifest", out var manifest) || manifest.ValueKind != JsonValueKind.Object)
             return new { available = false, current = UpdateTrust.Current, latest, channel = "direct", installable = false, status = "signed_update_unavailable" };
@@ -744,8 +744,8 @@ internal sealed class MainWindow : Form
             var folder = Path.Combine(dataDirectory, "Updates", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             file = Path.Combine(folder, Path.GetFileName(update.Url.AbsolutePath));
-            await using (var input = await response.Content.ReadAsStreamAsync(deadline.Token))
-            await using (var output = new FileStream(file, FileMode.CreateNew, FileAccess.Write, FileShare.None, 65536, true))
+            using (var input = await response.Content.ReadAsStreamAsync(deadline.Token))
+            using (var output = new FileStream(file, FileMode.CreateNew, FileAccess.Write, FileShare.None, 65536, true))
             {
                 var buffer = new byte[65536];
                 long total = 0;
@@ -758,7 +758,7 @@ internal sealed class MainWindow : Form
                 }
                 if (total != update.Bytes) throw new InvalidOperationException("update_size_mismatch");
             }
-            await using (var check = File.OpenRead(file))
+            using (var check = File.OpenRead(file))
             {
                 if (Convert.ToHexString(await SHA256.HashDataAsync(check, deadline.Token)).ToLowerInvariant() != update.Hash)
                     throw new InvalidOperationException("update_hash_mismatch");

@@ -9,6 +9,14 @@ namespace SelbeTo.Updates;
 public static class UpdateTrust {
     private const string VersionPattern = @"^(0|[1-9][0-9]{0,4})\.(0|[1-9][0-9]{0,4})\.(0|[1-9][0-9]{0,4})$";
 
+    public static string Current => typeof(UpdateTrust).Assembly.GetName().Version!.ToString(3);
+
+    public static bool IsNewer(string candidate) => IsNewer(candidate, Current);
+
+    public static VerifiedUpdate Verify(JsonElement value, string publicKey) => Verify(
+        value, publicKey, "mustamsakati", "windows",
+        "/BuildYourBusiness/downloads/mustamsakati/Mustamsakati-{version}-win-x64-setup.exe", 536870912L);
+
     public static bool IsNewer(string candidate, string current) =>
         Regex.IsMatch(candidate, VersionPattern) &&
         Regex.IsMatch(current, VersionPattern) &&
@@ -91,8 +99,8 @@ public static class UpdateTrust {
                 length != update.Bytes) {
                 throw new IOException("update_download_rejected");
             }
-            await using var input = await response.Content.ReadAsStreamAsync(deadline.Token);
-            await using (var output = new FileStream(
+            using var input = await response.Content.ReadAsStreamAsync(deadline.Token);
+            using (var output = new FileStream(
                 newFile,
                 FileMode.CreateNew,
                 FileAccess.Write,
@@ -114,7 +122,7 @@ public static class UpdateTrust {
                     throw new IOException("update_size_mismatch");
                 }
             }
-            await using var file = File.OpenRead(newFile);
+            using var file = File.OpenRead(newFile);
             if (Convert.ToHexString(await SHA256.HashDataAsync(file, deadline.Token))
                     .ToLowerInvariant() != update.Hash) {
                 throw new IOException("update_hash_mismatch");

@@ -197,7 +197,7 @@ internal sealed class ApiClient : IDisposable {
         if (response.Content.Headers.ContentLength is > 2_097_152L) {
             throw new InvalidOperationException("response_too_large");
         }
-        await using var stream = await response.Content.ReadAsStreamAsync(deadline.Token);
+        using var stream = await response.Content.ReadAsStreamAsync(deadline.Token);
         using var memory = new MemoryStream();
         var buffer = new byte[8192];
         int read;
