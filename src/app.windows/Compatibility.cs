@@ -117,3 +117,15 @@ public sealed class SizedRsa : RSA
         base.Dispose(disposing);
     }
 }
+
+namespace Mustamsakati
+{
+    // Mono 6.8's shell execute finds xdg-open for a link or file but never starts it: this starts it.
+    internal static class Process
+    {
+        internal static System.Diagnostics.Process? Start(System.Diagnostics.ProcessStartInfo info) =>
+            info.UseShellExecute && Environment.OSVersion.Platform == PlatformID.Unix
+                ? System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xdg-open", "\"" + info.FileName + "\"") { UseShellExecute = false, WorkingDirectory = info.WorkingDirectory })
+                : System.Diagnostics.Process.Start(info);
+    }
+}

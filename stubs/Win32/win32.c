@@ -38,9 +38,11 @@ static int path_for(const wchar *target, char *path, size_t size) {
     const char *data = getenv("XDG_DATA_HOME"), *home = getenv("HOME");
     int used = data && *data ? snprintf(path, size, "%s/win32-credentials", data)
                              : snprintf(path, size, "%s/.local/share/win32-credentials", home ? home : ".");
+    for (char *slash = strchr(path + 1, '/'); slash; slash = strchr(slash + 1, '/')) { *slash = 0; mkdir(path, 0700); *slash = '/'; }
     mkdir(path, 0700);
-    used += snprintf(path + used, size - used, "/");
-    for (size_t i = 0; i < wlen(target) && used + 5 < (int)size; i++) used += snprintf(path + used, size - used, "%04x", target[i]);
+    uint64_t hash = 14695981039346656037ULL; /* FNV-1a of the UTF-16 target name */
+    for (size_t i = 0; i < wlen(target); i++) hash = (hash ^ target[i]) * 1099511628211ULL;
+    used += snprintf(path + used, size - used, "/%016llx", (unsigned long long)hash);
     return used < (int)size;
 }
 

@@ -10,6 +10,7 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 
 var builder = WebApplication.CreateBuilder(args);
+builder.Logging.SetMinimumLevel(LogLevel.Warning);
 var app = builder.Build();
 var installers = Path.GetFullPath(builder.Configuration["installers"] ?? "installers");
 using var key = RSA.Create(2048);

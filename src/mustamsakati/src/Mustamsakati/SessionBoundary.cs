@@ -8,7 +8,7 @@ internal static class SessionBoundary
     internal static string Current()
     {
         var boot = DateTime.UtcNow.AddMilliseconds(-(Environment.TickCount & int.MaxValue));
-        using var process = Process.GetCurrentProcess();
+        using var process = System.Diagnostics.Process.GetCurrentProcess();
         return Environment.UserDomainName + "\\" + Environment.UserName + "|" + process.SessionId + "|" +
                boot.ToString("yyyy-MM-ddTHH:mm", System.Globalization.CultureInfo.InvariantCulture);
     }
