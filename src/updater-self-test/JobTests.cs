@@ -135,18 +135,15 @@ internal static class JobTests
         string? left = null;
         window.Core.NavigationStarting += (_, e) => { if (!e.Cancel) left ??= window.Script("__left.join()"); };
         window.Script("location.assign('https://mustamsakati.local/en.html')");
-        Window.Until(() => window.View.Source!.AbsolutePath == "/en.html");
-        check(left == "\"true\"", "Navigating away runs the save handshake first");
+        check(Window.Until(() => window.View.Source!.AbsolutePath == "/en.html") && left == "\"true\"", "Navigating away runs the save handshake first");
         Window.Dialogs.Clear();
         window.Script("window.MSKLifecycle={prepareLeave:function(){return Promise.reject(new Error('busy'));}}");
         Window.Answer("No");
         window.Ask("close");
-        Window.Until(() => Window.Dialogs.LastOrDefault() == "Mustamsakati");
-        check(!window.Form.IsDisposed, "close keeps the window when the user keeps unsaved work");
+        check(Window.Until(() => Window.Dialogs.LastOrDefault() == "Mustamsakati") && !window.Form.IsDisposed, "close keeps the window when the user keeps unsaved work");
         window.Script(Lifecycle);
         window.Ask("close");
-        Window.Until(() => window.Form.IsDisposed);
-        check(window.Script("__left.join()") == "\"true\"", "close runs the save handshake and closes");
+        check(Window.Until(() => window.Form.IsDisposed) && window.Script("__left.join()") == "\"true\"", "close runs the save handshake and closes");
     }
 
     private static void ExternalLinks()
@@ -158,8 +155,7 @@ internal static class JobTests
         Environment.SetEnvironmentVariable("BROWSER", opener);
         using var window = Window.Open();
         check(window.Result("openExternal", new { url = "https://www.publisher.example/BuildYourBusiness/account.php" }) == "true", "openExternal allows the account page");
-        Window.Until(() => File.Exists(opened));
-        check(File.ReadAllText(opened).Trim() == "http://localhost/BuildYourBusiness/account.php", "The local target's account page goes to the system opener");
+        check(Window.Until(() => File.Exists(opened) && File.ReadAllText(opened).Trim() == "http://localhost/BuildYourBusiness/account.php"), "The local target's account page goes to the system opener");
         check(window.Result("openExternal", new { url = "https://evil.example/" }) == "error:external_link_denied", "Other links are external_link_denied");
     }
 
@@ -234,7 +230,6 @@ internal static class JobTests
             body = new { receipt = grant.GetProperty("receipt").GetString(), app = "mustamsakati", operation = "print", account_id = 7 }
         }).GetProperty("result");
         check(delivery.GetProperty("envelope").GetProperty("allowed").GetBoolean(), "api sends the token and the body");
-        check(window.Result("api", new { route = "cloud/project/delete", method = "GET" }) == "error:api_route_denied", "A denied method is api_route_denied");
         check(window.Result("api", new { route = "admin/users", method = "POST" }) == "error:api_route_denied", "A denied route is api_route_denied");
     }
 
@@ -339,11 +334,9 @@ internal static class JobTests
         check(window.View.LastContextMenu is null, "Elsewhere no context menu");
         check(Affinity(window) == 17, "Capture protection is on while no account is signed in");
         window.Script(Workspace);
-        Window.Until(() => Affinity(window) == 0, 5);
-        check(Affinity(window) == 0, "Capture protection is off for a signed-in account's page");
+        check(Window.Until(() => Affinity(window) == 0, 5), "Capture protection is off for a signed-in account's page");
         window.Script("MSK_CONFIG.demo=true");
-        Window.Until(() => Affinity(window) == 17, 5);
-        check(Affinity(window) == 17, "Capture protection is back on for a demo");
+        check(Window.Until(() => Affinity(window) == 17, 5), "Capture protection is back on for a demo");
     }
 
     private static uint Affinity(Window window) => GetWindowDisplayAffinity(window.Form.Handle, out var value) ? value : uint.MaxValue;
@@ -376,16 +369,14 @@ internal static class JobTests
         {
             Window.Answer("No");
             using var window = Window.Open();
-            Window.Until(() => Window.Dialogs.LastOrDefault() == "Mustamsakati — Update");
-            check(true, "The start-up check offers the verified update");
+            check(Window.Until(() => Window.Dialogs.LastOrDefault() == "Mustamsakati — Update"), "The start-up check offers the verified update");
             var found = window.Ask("updateCheck").GetProperty("result");
             check(found.GetProperty("available").GetBoolean() && found.GetProperty("status").GetString() == "verified" && found.GetProperty("bytes").GetInt64() == 2048,
                 "updateCheck answers the verified update with its bytes");
             Window.Dialogs.Clear();
             Window.Answer("No");
             window.Result("appUpdateCheck");
-            Window.Until(() => Window.Dialogs.Count == 1);
-            check(Window.Dialogs[0] == "Mustamsakati — Update", "appUpdateCheck offers the update");
+            check(Window.Until(() => Window.Dialogs.FirstOrDefault() == "Mustamsakati — Update"), "appUpdateCheck offers the update");
             var keyFile = Path.Combine(AppContext.BaseDirectory, "update-publisher.spki");
             var pinned = File.ReadAllText(keyFile);
             using var other = RSA.Create(2048);

@@ -42,7 +42,7 @@ internal sealed class Window : IDisposable
     {
         var window = new Window(new MainWindow(args.Length == 0 ? new[] { "--target", "local" } : args));
         window.Form.Show();
-        Until(() => window.View.Source is not null && window.Script("document.readyState||'complete'") != "null");
+        if (!Until(() => window.View.Source is not null && window.Script("1") != "null")) throw new TimeoutException("page_not_loaded");
         return window;
     }
 
@@ -55,15 +55,16 @@ internal sealed class Window : IDisposable
     private static IEnumerable<Control> Controls(Control parent) =>
         parent.Controls.Cast<Control>().SelectMany(child => new[] { child }.Concat(Controls(child)));
 
-    internal static void Until(Func<bool> done, int seconds = 15)
+    internal static bool Until(Func<bool> done, int seconds = 15)
     {
         var deadline = DateTime.UtcNow.AddSeconds(seconds);
         while (!done())
         {
-            if (DateTime.UtcNow > deadline) throw new TimeoutException("timeout");
+            if (DateTime.UtcNow > deadline) return false;
             Application.DoEvents();
             Thread.Sleep(10);
         }
+        return true;
     }
 
     internal string Script(string script) => Core.ExecuteScriptAsync(script).Result;
@@ -75,7 +76,7 @@ internal sealed class Window : IDisposable
         Script("if(!window.__replies){window.__replies={};chrome.webview.addEventListener('message',function(e){__replies[e.data.id]=e.data;});}" +
                "chrome.webview.postMessage(" + JsonSerializer.Serialize(new { id, action, payload = payload ?? new { } }) + ")");
         var reply = "null";
-        Until(() => (reply = Script("__replies." + id + "||null")) != "null", 30);
+        if (!Until(() => (reply = Script("__replies." + id + "||null")) != "null", 30)) throw new TimeoutException(action + "_unanswered");
         return JsonDocument.Parse(reply).RootElement;
     }
 

@@ -54,6 +54,8 @@ app.MapGet("/BuildYourBusiness/downloads/mustamsakati/{file}", (string file) =>
     return File.Exists(path) ? Results.File(path, "application/octet-stream") : Results.NotFound();
 });
 
+app.MapFallback(() => Results.Json(new { ok = false, error = "not_found" }, statusCode: 404));
+
 app.Run();
 
 object Manifest()
