@@ -3,7 +3,6 @@
 // page asks for (fetch, camera, clipboard, frames, windows, downloads) raises the events the host judges.
 using System.Text.RegularExpressions;
 using Jint;
-using Jint.Native;
 
 namespace Microsoft.Web.WebView2.Core;
 
