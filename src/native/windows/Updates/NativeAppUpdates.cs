@@ -4,7 +4,6 @@ using System.Text.Json;
 namespace SelbeTo.Updates;
 
 public sealed class NativeAppUpdates : IDisposable {
-    private const long MaxBytes = 536870912L;
     private readonly Form owner;
     private readonly string app;
     private readonly string displayName;
@@ -86,7 +85,7 @@ public sealed class NativeAppUpdates : IDisposable {
         if (!document.RootElement.TryGetProperty("update_manifest", out var manifest) || manifest.ValueKind != JsonValueKind.Object) {
             return null;
         }
-        var update = UpdateTrust.Verify(manifest, File.ReadAllText(publisherKeyFile), app, "windows", pathTemplate, MaxBytes);
+        var update = UpdateTrust.Verify(manifest, File.ReadAllText(publisherKeyFile), app, "windows", pathTemplate, UpdateTrust.InstallerMaxBytes);
         return UpdateTrust.IsNewer(update.Version, current) ? update : null;
     }
 

@@ -9,13 +9,15 @@ namespace SelbeTo.Updates;
 public static class UpdateTrust {
     private const string VersionPattern = @"^(0|[1-9][0-9]{0,4})\.(0|[1-9][0-9]{0,4})\.(0|[1-9][0-9]{0,4})$";
 
+    public const long InstallerMaxBytes = 536870912L;
+
     public static string Current => typeof(UpdateTrust).Assembly.GetName().Version!.ToString(3);
 
     public static bool IsNewer(string candidate) => IsNewer(candidate, Current);
 
     public static VerifiedUpdate Verify(JsonElement value, string publicKey) => Verify(
         value, publicKey, "mustamsakati", "windows",
-        "/BuildYourBusiness/downloads/mustamsakati/Mustamsakati-{version}-win-x64-setup.exe", 536870912L);
+        "/BuildYourBusiness/downloads/mustamsakati/Mustamsakati-{version}-win-x64-setup.exe", InstallerMaxBytes);
 
     public static bool IsNewer(string candidate, string current) =>
         Regex.IsMatch(candidate, VersionPattern) &&
