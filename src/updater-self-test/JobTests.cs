@@ -146,13 +146,19 @@ internal static class JobTests
         check(Window.Until(() => window.Form.IsDisposed) && window.Script("__left.join()") == "\"true\"", "close runs the save handshake and closes");
     }
 
-    private static void ExternalLinks()
+    // The system opener (xdg-open) hands what it opens to BROWSER: a script that writes it down.
+    private static string Opener()
     {
         var opened = Path.Combine(Path.GetTempPath(), "opened-" + Hex());
-        var opener = opened + ".sh";
-        File.WriteAllText(opener, "#!/bin/sh\necho \"$1\" >> \"" + opened + "\"\n");
-        System.Diagnostics.Process.Start("chmod", "+x \"" + opener + "\"")!.WaitForExit();
-        Environment.SetEnvironmentVariable("BROWSER", opener);
+        File.WriteAllText(opened + ".sh", "#!/bin/sh\necho \"$1\" >> \"" + opened + "\"\n");
+        System.Diagnostics.Process.Start("chmod", "+x \"" + opened + ".sh\"")!.WaitForExit();
+        Environment.SetEnvironmentVariable("BROWSER", opened + ".sh");
+        return opened;
+    }
+
+    private static void ExternalLinks()
+    {
+        var opened = Opener();
         using var window = Window.Open();
         check(window.Result("openExternal", new { url = "https://www.publisher.example/BuildYourBusiness/account.php" }) == "true", "openExternal allows the account page");
         check(Window.Until(() => File.Exists(opened) && File.ReadAllText(opened).Trim() == "http://localhost/BuildYourBusiness/account.php"), "The local target's account page goes to the system opener");
@@ -364,7 +370,15 @@ internal static class JobTests
         using (var window = Window.Open())
             check(window.Result("updateInstall") == "error:check_update_first", "updateInstall before a check is check_update_first");
         var installer = Path.Combine(installers, "Mustamsakati-1.1.0-win-x64-setup.exe");
-        File.WriteAllBytes(installer, new byte[2048]);
+        File.WriteAllBytes(installer, RandomNumberGenerator.GetBytes(2048));
+        var opened = Opener();
+        bool HandedOver()
+        {
+            var handed = Window.Until(() => File.Exists(opened) && File.ReadAllText(opened).Trim() is var path && File.Exists(path) &&
+                                             File.ReadAllBytes(path).SequenceEqual(File.ReadAllBytes(installer)));
+            File.Delete(opened);
+            return handed;
+        }
         try
         {
             Window.Answer("No");
@@ -373,16 +387,26 @@ internal static class JobTests
             var found = window.Ask("updateCheck").GetProperty("result");
             check(found.GetProperty("available").GetBoolean() && found.GetProperty("status").GetString() == "verified" && found.GetProperty("bytes").GetInt64() == 2048,
                 "updateCheck answers the verified update with its bytes");
-            Window.Dialogs.Clear();
-            Window.Answer("No");
-            window.Result("appUpdateCheck");
-            check(Window.Until(() => Window.Dialogs.FirstOrDefault() == "Mustamsakati — Update"), "appUpdateCheck offers the update");
+            Window.Answer("Yes");
+            check(window.Result("updateInstall") == "{\"started\":true}" && HandedOver(), "updateInstall, Yes clicked, hands the downloaded installer to the system opener");
+            var updates = Path.Combine(Data, "Updates");
+            var kept = Directory.GetFiles(updates, "*", SearchOption.AllDirectories).Length;
+            File.WriteAllBytes(installer, RandomNumberGenerator.GetBytes(2048));
+            Window.Answer("Yes");
+            check(window.Result("updateInstall") == "error:update_hash_mismatch" && Directory.GetFiles(updates, "*", SearchOption.AllDirectories).Length == kept,
+                "An installer changed after the check is update_hash_mismatch and is not kept");
             var keyFile = Path.Combine(AppContext.BaseDirectory, "update-publisher.spki");
             var pinned = File.ReadAllText(keyFile);
             using var other = RSA.Create(2048);
             File.WriteAllText(keyFile, Convert.ToBase64String(other.ExportSubjectPublicKeyInfo()));
             try { check(window.Result("updateCheck") == "error:update_signature_invalid", "A manifest signed by another key is refused"); }
             finally { File.WriteAllText(keyFile, pinned); }
+            Window.Dialogs.Clear();
+            Window.Answer("Yes");
+            Window.Answer("OK"); // closes the warning that an installer the opener never got leaves
+            window.Result("appUpdateCheck");
+            check(Window.Until(() => window.Form.IsDisposed) && Window.Dialogs.FirstOrDefault() == "Mustamsakati — Update" && HandedOver(),
+                "appUpdateCheck, Yes clicked, hands the installer to the system opener and closes the window");
         }
         finally { File.Delete(installer); }
     }

@@ -62,7 +62,7 @@ public sealed class NativeAppUpdates : IDisposable {
             if (!await saveRecovery()) {
                 return;
             }
-            Process.Start(new ProcessStartInfo(file) { UseShellExecute = true, WorkingDirectory = folder });
+            Mustamsakati.Process.Start(new ProcessStartInfo(file) { UseShellExecute = true, WorkingDirectory = folder });
             close();
         } catch (Exception error) {
             if (userInitiated) {
