@@ -374,8 +374,9 @@ internal static class JobTests
         var opened = Opener();
         bool HandedOver()
         {
+            var served = File.ReadAllBytes(installer);
             var handed = Window.Until(() => File.Exists(opened) && File.ReadAllText(opened).Trim() is var path && File.Exists(path) &&
-                                             File.ReadAllBytes(path).SequenceEqual(File.ReadAllBytes(installer)));
+                                             File.ReadAllBytes(path).SequenceEqual(served));
             File.Delete(opened);
             return handed;
         }
