@@ -341,7 +341,7 @@ internal sealed class MainWindow : Form
     {
         name = Path.GetFileName(name);
         foreach (var character in Path.GetInvalidFileNameChars()) name = name.Replace(character, '_');
-        if (name.Length > 150) name = name[..150];
+        if (name.Length > 150) name = name[..Math.Max(0, 150 - Path.GetExtension(name).Length)] + Path.GetExtension(name);
         var extension = Path.GetExtension(name).ToLowerInvariant();
         if (!new[] { ".mtm", ".mustamsakati", ".mskp", ".mskw", ".mskvault", ".json", ".pdf", ".png", ".jpg", ".jpeg", ".zip", ".docx" }.Contains(extension))
             throw new InvalidOperationException("unsupported_file_type");

@@ -279,6 +279,10 @@ internal static class JobTests
         check(window.Ask("openProject").GetProperty("result").GetString() == "{\"pages\":[]}", "openProject returns the chosen project's text");
         Window.Answer("Cancel");
         check(window.Result("openProject") == "null", "A cancelled openProject answers null");
+        var named = Path.Combine(Path.GetTempPath(), Hex() + Hex() + Hex() + ".mtm");
+        File.Copy(project, named);
+        Window.Answer("Open", dialog => Window.FileName(dialog, named));
+        check(window.Result("openProject").Contains("pages"), "A project named with over 150 characters opens");
         check(window.Result("chooseCloudFile", new { scope = "7" }) == "error:workspace_changed", "chooseCloudFile needs the signed-in workspace");
         window.Script(Workspace);
         Window.Answer("Open", dialog => Window.FileName(dialog, project));
