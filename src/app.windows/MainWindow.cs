@@ -296,18 +296,18 @@ internal sealed class MainWindow : Form
         return true;
     }
 
-    private static void CheckPublicKey(string key)
+    private static void CheckPageStorageKey(string key)
     {
         if (key is not ("auth" or "demo" or "installation" or "registration-device" or "guest" or "demo-member" or "native-auth" or "drive-auth" or "pending"))
             throw new InvalidOperationException("invalid_storage_key");
     }
 
-    private string? SecureGet(string key) { CheckPublicKey(key); return secure.Get(key); }
+    private string? SecureGet(string key) { CheckPageStorageKey(key); return secure.Get(key); }
 
     private bool SecureSet(JsonElement payload)
     {
         var key = payload.GetProperty("key").GetString() ?? "";
-        CheckPublicKey(key);
+        CheckPageStorageKey(key);
         var value = payload.GetProperty("value");
         var text = value.ValueKind == JsonValueKind.Null ? null : value.GetString();
         if (key == "auth" && text is not null)

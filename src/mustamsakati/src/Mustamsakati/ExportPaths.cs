@@ -44,9 +44,9 @@ internal static class ExportPaths
 
     internal static string Name(string requested, string? projectName, DateTime date)
     {
-        var extension = MainWindow.SafeName(requested);
+        var safeName = MainWindow.SafeName(requested);
         if (string.IsNullOrWhiteSpace(projectName))
-            return extension;
+            return safeName;
 
         var prefix = Regex.Replace(projectName, "[\\x00-\\x1f<>:\"/\\\\|?*]", "_").Trim().TrimEnd('.');
         if (prefix.Length > 100)
@@ -56,7 +56,7 @@ internal static class ExportPaths
         if (Regex.IsMatch(prefix, "^(CON|PRN|AUX|NUL|COM[1-9]|LPT[1-9])(?:\\.|$)", RegexOptions.IgnoreCase))
             prefix = "_" + prefix;
         return prefix + " (" + date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + ")" +
-               Path.GetExtension(extension);
+               Path.GetExtension(safeName);
     }
 
     internal static async Task<string> WriteUnique(string directory, string name, byte[] bytes)

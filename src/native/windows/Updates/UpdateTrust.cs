@@ -38,14 +38,14 @@ public static class UpdateTrust {
             maxBytes is < 1024L or > 2147483648L) {
             throw new InvalidOperationException("update_policy_invalid");
         }
-        string S(string key) => value.GetProperty(key).GetString() ?? throw new InvalidOperationException("invalid_update_manifest");
-        var version = S("version");
+        string Field(string key) => value.GetProperty(key).GetString() ?? throw new InvalidOperationException("invalid_update_manifest");
+        var version = Field("version");
         var versionCode = value.GetProperty("version_code").GetInt32();
-        var url = S("url");
-        var hash = S("sha256");
+        var url = Field("url");
+        var hash = Field("sha256");
         var bytes = value.GetProperty("bytes").GetInt64();
         if (value.GetProperty("payload_version").GetInt32() != 1 ||
-            S("signature_algorithm") != "RS256" || S("app") != app || S("platform") != platform ||
+            Field("signature_algorithm") != "RS256" || Field("app") != app || Field("platform") != platform ||
             !Regex.IsMatch(version, VersionPattern) || versionCode < 1 ||
             bytes < 1024L || bytes > maxBytes || !Regex.IsMatch(hash, "^[a-f0-9]{64}$")) {
             throw new InvalidOperationException("invalid_update_manifest");
@@ -73,7 +73,7 @@ public static class UpdateTrust {
         if (keyBytesRead != Convert.FromBase64String(publicKey.Trim()).Length ||
             rsa.KeySize < 2048 || !rsa.VerifyData(
                 Encoding.UTF8.GetBytes(message),
-                Convert.FromBase64String(S("signature")),
+                Convert.FromBase64String(Field("signature")),
                 HashAlgorithmName.SHA256,
                 RSASignaturePadding.Pkcs1)) {
             throw new InvalidOperationException("update_signature_invalid");

@@ -208,11 +208,11 @@ internal sealed class ApiClient : IDisposable {
             memory.Write(buffer, 0, read);
         }
         try {
-            using var cancelable = JsonDocument.Parse(memory.ToArray());
-            if (cancelable.RootElement.ValueKind != JsonValueKind.Object) {
+            using var document = JsonDocument.Parse(memory.ToArray());
+            if (document.RootElement.ValueKind != JsonValueKind.Object) {
                 throw new JsonException();
             }
-            return new { http_status = status, envelope = cancelable.RootElement.Clone() };
+            return new { http_status = status, envelope = document.RootElement.Clone() };
         } catch (JsonException) {
             var problem = status == 404 ? "api_not_found"
                 : status >= 500 ? "server_unavailable"
