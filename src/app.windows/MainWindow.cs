@@ -118,8 +118,7 @@ internal sealed class MainWindow : Form
         {
             var folder = Path.Combine(AppContext.BaseDirectory, "www");
             if (!File.Exists(Path.Combine(folder, "index.html"))) throw new InvalidOperationException("Offline editor bundle is missing.");
-            CoreWebView2EnvironmentOptions? options = null;
-            var environment = await CoreWebView2Environment.CreateAsync(WebViewRuntime.BrowserFolder(), Path.Combine(dataDirectory, "WebView2"), options);
+            var environment = await CoreWebView2Environment.CreateAsync(WebViewRuntime.BrowserFolder(), Path.Combine(dataDirectory, "WebView2"), null);
             await view.EnsureCoreWebView2Async(environment);
             var core = view.CoreWebView2;
             core.SetVirtualHostNameToFolderMapping("mustamsakati.local", folder, CoreWebView2HostResourceAccessKind.DenyCors);

@@ -108,11 +108,9 @@ internal sealed class ExportPreferences
         var location = value.location is "documents" or "desktop" or "downloads" or "custom"
             ? value.location
             : "documents";
-        var askEveryTime = value.askEveryTime;
-        var dayFolders = value.dayFolders;
         var conflict = value.conflict is "unique" or "ask" or "overwrite"
             ? value.conflict
             : "unique";
-        return new ExportSettings(directory, format, dpi, location, askEveryTime, dayFolders, conflict);
+        return new ExportSettings(directory, format, dpi, location, value.askEveryTime, value.dayFolders, conflict);
     }
 }

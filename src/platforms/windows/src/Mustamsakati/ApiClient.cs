@@ -168,8 +168,7 @@ internal sealed class ApiClient : IDisposable {
         var route = payload.GetProperty("route").GetString() ?? "";
         var method = payload.GetProperty("method").GetString() ?? "GET";
         ValidateRoute(route, method);
-        var activeBase = ActiveBaseUri;
-        using var request = new HttpRequestMessage(new HttpMethod(method), BuildEndpointUri(activeBase, route));
+        using var request = new HttpRequestMessage(new HttpMethod(method), BuildEndpointUri(ActiveBaseUri, route));
         if (payload.TryGetProperty("token", out var token) && token.ValueKind == JsonValueKind.String) {
             var accessToken = token.GetString()!;
             if (accessToken.Length > 8192 || accessToken.Any(char.IsControl)) {

@@ -1,5 +1,4 @@
 using SelbeTo;
-using System.Runtime.CompilerServices;
 using System.Text.Json;
 
 namespace Mustamsakati;
@@ -9,8 +8,7 @@ internal sealed record AppConfig(string ApiBase, string OfflinePublicKey) {
         var file = Path.Combine(AppContext.BaseDirectory, "appsettings.json");
         var loaded = JsonSerializer.Deserialize<AppConfig>(File.ReadAllText(file))
                      ?? throw new InvalidOperationException("config_missing");
-        var resolved = TargetEndpointResolver.Resolve(args);
-        var resolvedConfig = loaded with { ApiBase = resolved.ApiBase };
+        var resolvedConfig = loaded with { ApiBase = TargetEndpointResolver.Resolve(args).ApiBase };
         ApiClient.ValidateBase(resolvedConfig.ApiBase);
         return resolvedConfig;
     }
