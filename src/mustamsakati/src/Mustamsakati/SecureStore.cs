@@ -26,7 +26,7 @@ internal sealed class SecureStore
         var file = PathFor(key);
         if (value is null)
         {
-            File.Delete(file);
+            if (File.Exists(file)) File.Delete(file);
             return;
         }
         Directory.CreateDirectory(directory);
